@@ -46,8 +46,6 @@ public sealed class DataReader
 
     public void ReadBytes(byte[] value)
     {
-        if (buffer.Length - read < value.Length)
-            throw new EndOfStreamException("fewer bytes are loaded than asked for");
         Array.Copy(buffer, read, value, 0, value.Length);
         read += value.Length;
     }
