@@ -66,7 +66,7 @@ public sealed class ProgramTests : IDisposable
     {
         Write("""[{"id":"Spotify.exe","status":"Playing"},{"id":"VLC.exe","status":"Paused","enabled":["play"]}]""");
         Assert.Equal("""{"ok":true}""", Run("--control", "--source", "vlc", "--action", "play"));
-        Assert.Equal(2, Run("--list").Split("\"Playing\"").Length - 1);
+        Assert.Equal("Playing", (string?)JsonNode.Parse(Run("--list"))![1]!["status"]);
     }
 
     [Fact]
