@@ -85,7 +85,6 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void DumpListsEverySessionsProperties()
     {
-        File.WriteAllBytes(Path.Combine(dir, "art.jpg"), [1, 2, 3]);
         Write("""
             [{"id":"Spotify.exe","status":"Playing","title":"T","artist":"A","albumArtist":"AA","albumTitle":"Al","subtitle":"S","trackNumber":3,"thumbnail":"art.jpg"},
              {"id":"b.exe"}]
