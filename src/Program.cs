@@ -130,9 +130,9 @@ if (isControl)
     }
     catch (Exception ex)
     {
-        // Double quotes are swapped for single quotes so the hand-built JSON string stays
-        // parseable.
-        Console.WriteLine("{\"ok\":false,\"reason\":\"" + ex.Message.Replace("\"", "'") + "\"}");
+        // Double quotes are swapped for single quotes, and the message is JSON-escaped so that a
+        // newline or backslash in it still leaves the hand-built JSON string parseable.
+        Console.WriteLine("{\"ok\":false,\"reason\":" + JsonSerializer.Serialize(ex.Message.Replace("\"", "'")) + "}");
     }
     return;
 }
