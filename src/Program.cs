@@ -303,9 +303,9 @@ while (true)
 
         // Integer division buckets position into 5-second windows, so a playing track re-emits
         // only when it crosses a bucket boundary (e.g. 12000 ms and 14999 ms both give 2) or when
-        // track, artist or play state changes. With the 3-second poll, most ticks during playback
-        // print nothing.
-        var key = $"{track}|{artist}|{isPlaying}|{position / 5000}"; // throttle progress updates
+        // track, artist, play state or album art changes. With the 3-second poll, most ticks during
+        // playback print nothing.
+        var key = $"{track}|{artist}|{isPlaying}|{position / 5000}|{albumArt}"; // throttle progress updates
         if (key != lastKey)
         {
             lastKey = key;

@@ -162,6 +162,9 @@ public sealed class ProgramTests : IDisposable
             await Assert.ThrowsAsync<TimeoutException>(() => Line(next, 4.5));
             Write("""[{"id":"a.exe","status":"Playing","title":"Two","positionMs":4000,"endMs":180000}]""");
             Assert.Contains("\"Two\"", await Line(next));
+            File.WriteAllBytes(Path.Combine(dir, "art.jpg"), [1, 2, 3]);
+            Write("""[{"id":"a.exe","status":"Playing","title":"Two","thumbnail":"art.jpg","positionMs":4000,"endMs":180000}]""");
+            Assert.Contains("base64,AQID", await Line(poll.StandardOutput.ReadLineAsync()));
         }
         finally { poll.Kill(); }
     }
