@@ -82,12 +82,12 @@ var srcIdx = Array.IndexOf(args, "--source");
 if (srcIdx >= 0 && srcIdx + 1 < args.Length)
     targetSource = args[srcIdx + 1].ToLowerInvariant();
 
-string? control_action = null;
+string? controlAction = null;
 if (isControl)
 {
     var actIdx = Array.IndexOf(args, "--action");
     if (actIdx >= 0 && actIdx + 1 < args.Length)
-        control_action = args[actIdx + 1].ToLowerInvariant();
+        controlAction = args[actIdx + 1].ToLowerInvariant();
 }
 
 GlobalSystemMediaTransportControlsSessionManager manager;
@@ -117,7 +117,7 @@ if (isControl)
     try
     {
         // Unknown or missing --action values fall to false and are reported as action_failed.
-        bool ok = control_action switch
+        bool ok = controlAction switch
         {
             "play"     => await session.TryPlayAsync(),
             "pause"    => await session.TryPauseAsync(),
@@ -310,7 +310,7 @@ while (true)
         {
             lastKey = key;
 
-            var track_data = new JsonObject
+            var trackData = new JsonObject
             {
                 ["track"] = track,
                 ["artist"] = artist,
@@ -326,7 +326,7 @@ while (true)
                 ["canControl"] = controlsJson,
             };
 
-            Console.WriteLine(track_data.ToJsonString());
+            Console.WriteLine(trackData.ToJsonString());
             // Flush each line so a consumer reading the pipe sees updates right away.
             Console.Out.Flush();
         }
